@@ -1,0 +1,233 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using PinVantageToolbarToast;
+using Xunit;
+
+// The tests share the current user's registry and the common application data folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class ProgramTests : IDisposable
+{
+    private const string ToastPath = @"Software\Lenovo\BatteryGaugeToast";
+    private const string NewOs = "<OSVersionString>10.0.22631</OSVersionString>";
+    private static readonly string CommonData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+    private static readonly string PackageDir = Path.Combine(CommonData, "Lenovo", "ImController", "Plugins", "LenovoBatteryGaugePackage");
+    private readonly string _QueueDir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+    public ProgramTests()
+    {
+        Environment.SetEnvironmentVariable("MESSAGE_QUEUE_DIR", _QueueDir);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("MESSAGE_QUEUE_DIR", null);
+        Environment.SetEnvironmentVariable("QUIET_PERIOD_END", null);
+        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Lenovo", false);
+        Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion", false);
+        foreach (string dir in new[] { Path.Combine(CommonData, "Lenovo"), _QueueDir })
+        {
+            if (Directory.Exists(dir))
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    private static void RunProgram()
+    {
+        typeof(QuietPeriodResponse).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] });
+    }
+
+    private string[] Queued()
+    {
+        return Directory.Exists(_QueueDir) ? Directory.GetFiles(_QueueDir).OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
+    }
+
+    private static RegistryKey ToastKey()
+    {
+        return Registry.CurrentUser.CreateSubKey(ToastPath);
+    }
+
+    private static string ImagePath(string fileName)
+    {
+        return CommonData + @"\Lenovo\ImController\Plugins\LenovoBatteryGaugePackage\data\" + fileName;
+    }
+
+    private static void MachineInfo(string elements)
+    {
+        string dir = Path.Combine(CommonData, "Lenovo", "ImController", "shared");
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "MachineInformation.xml"), "<MachineInformation>" + elements + "</MachineInformation>");
+    }
+
+    private static string SetupFinished(double hoursAgo)
+    {
+        return "<FirstRunDate>" + DateTime.Now.AddHours(-hoursAgo).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "</FirstRunDate>";
+    }
+
+    private static void PluginDll(string sourcePath)
+    {
+        Directory.CreateDirectory(Path.Combine(PackageDir, "x64"));
+        File.Copy(sourcePath, Path.Combine(PackageDir, "x64", "LenovoBatteryGaugePackage.dll"), true);
+    }
+
+    private static void ShowInTaskbar(int value)
+    {
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Lenovo\BatteryGauge"))
+        {
+            key.SetValue("ShowInTaskbar", value, RegistryValueKind.DWord);
+        }
+    }
+
+    [Fact]
+    public void OlderWindows_QueuesOnlineNotebookToastAndRecordsShowing()
+    {
+        RunProgram();
+
+        string message = Assert.Single(Queued());
+        Assert.Contains("<Id>B5E6ED0C-3AE8-4435-B6F1-596F946450B6</Id>", message);
+        Assert.Contains("<Value>" + ImagePath("NotebookToast.png") + "</Value>", message);
+        using (RegistryKey key = ToastKey())
+        {
+            Assert.Equal(1, key.GetValue("DisplayTimes"));
+            Assert.InRange(DateTime.FromFileTime((long)key.GetValue("LastDisplayTime")), DateTime.Now.AddMinutes(-1), DateTime.Now);
+        }
+    }
+
+    [Fact]
+    public void OlderWindows_OfflineDesktopImageWhenItsFileExists()
+    {
+        MachineInfo("<EnclosureType>Tower</EnclosureType>");
+        Directory.CreateDirectory(Path.Combine(PackageDir, "data"));
+        File.WriteAllText(Path.Combine(PackageDir, "data", "AioDesktopToast.png"), "");
+
+        RunProgram();
+
+        string message = Assert.Single(Queued());
+        Assert.Contains("<Id>529387D9-83A2-418E-90A7-3FBBF6E0A12D</Id>", message);
+        Assert.Contains("<Value>file:///" + ImagePath("AioDesktopToast.png") + "</Value>", message);
+    }
+
+    [Fact]
+    public void OlderWindows_NoToastWithinSevenDaysNorAfterThreeShowings()
+    {
+        using (RegistryKey key = ToastKey())
+        {
+            key.SetValue("DisplayTimes", 2, RegistryValueKind.DWord);
+            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-6).ToFileTime(), RegistryValueKind.QWord);
+        }
+        RunProgram();
+        Assert.Empty(Queued());
+
+        using (RegistryKey key = ToastKey())
+        {
+            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-8).ToFileTime(), RegistryValueKind.QWord);
+        }
+        RunProgram();
+        Assert.Single(Queued());
+
+        using (RegistryKey key = ToastKey())
+        {
+            Assert.Equal(4, key.GetValue("DisplayTimes"));
+            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-8).ToFileTime(), RegistryValueKind.QWord);
+        }
+        RunProgram();
+        Assert.Single(Queued());
+    }
+
+    [Fact]
+    public void NewerWindows_FirstNewOsToastIgnoresTheSevenDayGapAndResetsTheTaskbarFlag()
+    {
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+        {
+            key.SetValue("CurrentMajorVersionNumber", 10, RegistryValueKind.DWord);
+            key.SetValue("CurrentBuildNumber", "22621");
+        }
+        MachineInfo(SetupFinished(2));
+        PluginDll(typeof(JsonConvert).Assembly.Location);
+        ShowInTaskbar(1);
+        using (RegistryKey key = ToastKey())
+        {
+            key.SetValue("DisplayTimes", 1, RegistryValueKind.DWord);
+            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-1).ToFileTime(), RegistryValueKind.QWord);
+        }
+
+        RunProgram();
+
+        string message = Assert.Single(Queued());
+        Assert.Contains("<Id>7CC4E9F6-3753-5150-969D-242F57861FE6</Id>", message);
+        Assert.Contains("<Value>" + ImagePath("NewOsToast.png") + "</Value>", message);
+        using (RegistryKey key = ToastKey())
+        {
+            Assert.Equal(1, key.GetValue("SkipOOBEFirstRun"));
+            Assert.Equal(1, key.GetValue("NewOsUpdateFlag"));
+            Assert.Equal(1, key.GetValue("NewOsDisplayTimes"));
+            Assert.Equal(2, key.GetValue("DisplayTimes"));
+        }
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Lenovo\BatteryGauge"))
+        {
+            Assert.Equal(0, key.GetValue("ShowInTaskbar"));
+        }
+
+        // The second new-OS showing keeps the gap.
+        RunProgram();
+        Assert.Single(Queued());
+    }
+
+    [Fact]
+    public void NewerWindows_ToastOnlyForAPluginAbove_1_1_1_163()
+    {
+        MachineInfo(NewOs + SetupFinished(2));
+        PluginDll(typeof(ProgramTests).Assembly.Location);
+        ShowInTaskbar(1);
+
+        RunProgram();
+
+        Assert.Empty(Queued());
+        using (RegistryKey key = ToastKey())
+        {
+            Assert.Equal(1, key.GetValue("NewOsUpdateFlag"));
+        }
+        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Lenovo\BatteryGauge"))
+        {
+            Assert.Equal(0, key.GetValue("ShowInTaskbar"));
+        }
+
+        PluginDll(typeof(JsonConvert).Assembly.Location);
+        RunProgram();
+        Assert.Contains("<Id>7CC4E9F6-3753-5150-969D-242F57861FE6</Id>", Assert.Single(Queued()));
+    }
+
+    [Fact]
+    public void NewerWindows_WaitsForTheQuietPeriodThatTheSettingsServiceReports()
+    {
+        MachineInfo(NewOs + SetupFinished(2));
+        PluginDll(typeof(JsonConvert).Assembly.Location);
+        DateTimeOffset end = DateTimeOffset.Now.AddSeconds(30);
+        Environment.SetEnvironmentVariable("QUIET_PERIOD_END", end.ToString("o"));
+
+        RunProgram();
+
+        Assert.True(DateTimeOffset.Now > end.AddSeconds(20));
+        Assert.Single(Queued());
+        using (RegistryKey key = ToastKey())
+        {
+            Assert.Equal(0, key.GetValue("SkipOOBEFirstRun"));
+        }
+    }
+
+    [Fact]
+    public void BrokerNotReachable_RecordsNoShowing()
+    {
+        Environment.SetEnvironmentVariable("MESSAGE_QUEUE_DIR", null);
+
+        RunProgram();
+
+        Assert.Null(Registry.CurrentUser.OpenSubKey(ToastPath));
+    }
+}
