@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -76,6 +75,15 @@ public class ProgramTests : IDisposable
         File.Copy(sourcePath, Path.Combine(PackageDir, "x64", "LenovoBatteryGaugePackage.dll"), true);
     }
 
+    private static void ShownBefore(int displayTimes, double daysAgo)
+    {
+        using (RegistryKey key = ToastKey())
+        {
+            key.SetValue("DisplayTimes", displayTimes, RegistryValueKind.DWord);
+            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-daysAgo).ToFileTime(), RegistryValueKind.QWord);
+        }
+    }
+
     private static void ShowInTaskbar(int value)
     {
         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Lenovo\BatteryGauge"))
@@ -116,26 +124,19 @@ public class ProgramTests : IDisposable
     [Fact]
     public void OlderWindows_NoToastWithinSevenDaysNorAfterThreeShowings()
     {
-        using (RegistryKey key = ToastKey())
-        {
-            key.SetValue("DisplayTimes", 2, RegistryValueKind.DWord);
-            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-6).ToFileTime(), RegistryValueKind.QWord);
-        }
+        ShownBefore(2, 6);
         RunProgram();
         Assert.Empty(Queued());
 
-        using (RegistryKey key = ToastKey())
-        {
-            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-8).ToFileTime(), RegistryValueKind.QWord);
-        }
+        ShownBefore(2, 8);
         RunProgram();
         Assert.Single(Queued());
-
         using (RegistryKey key = ToastKey())
         {
             Assert.Equal(4, key.GetValue("DisplayTimes"));
-            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-8).ToFileTime(), RegistryValueKind.QWord);
         }
+
+        ShownBefore(4, 8);
         RunProgram();
         Assert.Single(Queued());
     }
@@ -151,11 +152,7 @@ public class ProgramTests : IDisposable
         MachineInfo(SetupFinished(2));
         PluginDll(typeof(JsonConvert).Assembly.Location);
         ShowInTaskbar(1);
-        using (RegistryKey key = ToastKey())
-        {
-            key.SetValue("DisplayTimes", 1, RegistryValueKind.DWord);
-            key.SetValue("LastDisplayTime", DateTime.Now.AddDays(-1).ToFileTime(), RegistryValueKind.QWord);
-        }
+        ShownBefore(1, 1);
 
         RunProgram();
 
