@@ -47,6 +47,13 @@ public class ProgramTests : IDisposable
         return Directory.Exists(_QueueDir) ? Directory.GetFiles(_QueueDir).OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
     }
 
+    private void AssertSingleToast(string messageId, string imageSource)
+    {
+        string message = Assert.Single(Queued());
+        Assert.Contains("<Id>" + messageId + "</Id>", message);
+        Assert.Contains("<Value>" + imageSource + "</Value>", message);
+    }
+
     private static RegistryKey ToastKey()
     {
         return Registry.CurrentUser.CreateSubKey(ToastPath);
@@ -97,9 +104,7 @@ public class ProgramTests : IDisposable
     {
         RunProgram();
 
-        string message = Assert.Single(Queued());
-        Assert.Contains("<Id>B5E6ED0C-3AE8-4435-B6F1-596F946450B6</Id>", message);
-        Assert.Contains("<Value>" + ImagePath("NotebookToast.png") + "</Value>", message);
+        AssertSingleToast("B5E6ED0C-3AE8-4435-B6F1-596F946450B6", ImagePath("NotebookToast.png"));
         using (RegistryKey key = ToastKey())
         {
             Assert.Equal(1, key.GetValue("DisplayTimes"));
@@ -116,9 +121,7 @@ public class ProgramTests : IDisposable
 
         RunProgram();
 
-        string message = Assert.Single(Queued());
-        Assert.Contains("<Id>529387D9-83A2-418E-90A7-3FBBF6E0A12D</Id>", message);
-        Assert.Contains("<Value>file:///" + ImagePath("AioDesktopToast.png") + "</Value>", message);
+        AssertSingleToast("529387D9-83A2-418E-90A7-3FBBF6E0A12D", "file:///" + ImagePath("AioDesktopToast.png"));
     }
 
     [Fact]
@@ -156,9 +159,7 @@ public class ProgramTests : IDisposable
 
         RunProgram();
 
-        string message = Assert.Single(Queued());
-        Assert.Contains("<Id>7CC4E9F6-3753-5150-969D-242F57861FE6</Id>", message);
-        Assert.Contains("<Value>" + ImagePath("NewOsToast.png") + "</Value>", message);
+        AssertSingleToast("7CC4E9F6-3753-5150-969D-242F57861FE6", ImagePath("NewOsToast.png"));
         using (RegistryKey key = ToastKey())
         {
             Assert.Equal(1, key.GetValue("SkipOOBEFirstRun"));
@@ -197,7 +198,7 @@ public class ProgramTests : IDisposable
 
         PluginDll(typeof(JsonConvert).Assembly.Location);
         RunProgram();
-        Assert.Contains("<Id>7CC4E9F6-3753-5150-969D-242F57861FE6</Id>", Assert.Single(Queued()));
+        AssertSingleToast("7CC4E9F6-3753-5150-969D-242F57861FE6", ImagePath("NewOsToast.png"));
     }
 
     [Fact]
