@@ -416,7 +416,7 @@ namespace PinVantageToolbarToast
             // Parts 0..5 are year, month, day, hour, minute and second, e.g.
             // "2023-07-28T06:21:22.423" -> 2023,07,28,06,21,22. Fractional seconds are dropped.
             DateTime oobeFinishTime = new DateTime(Convert.ToInt16(dateTimeParts[0]), Convert.ToInt16(dateTimeParts[1]), Convert.ToInt16(dateTimeParts[2]), Convert.ToInt16(dateTimeParts[3]), Convert.ToInt16(dateTimeParts[4]), Convert.ToInt16(dateTimeParts[5]));
-            DateTime today = DateTime.Now;
+            DateTime today = DateTime.UtcNow;
             TimeSpan elapsedTime = today.Subtract(oobeFinishTime);
 
             return (elapsedTime.TotalHours >= 1);
@@ -684,11 +684,11 @@ namespace PinVantageToolbarToast
 
                 // expand a two-part version
                 String[] splitstr = strVersion.Split('.');
-                // A two-part version such as "2.5" becomes "2.00.0000", so the Version parse in
-                // the caller gets a valid form. The minor part is replaced.
+                // A two-part version such as "2.5" becomes "2.5.0.0", so the Version parse in
+                // the caller compares it as a four-part version.
                 if (splitstr.Length == 2)
                 {
-                    strVersion = splitstr[0] + ".00.0000";
+                    strVersion = splitstr[0] + "." + splitstr[1] + ".0.0";
                 }
             }
             catch (Exception ex)
@@ -716,7 +716,7 @@ namespace PinVantageToolbarToast
 
                 Version versionOfDll = new Version(GetDllFileVersion(@"LenovoBatteryGaugePackage"));
 
-                if (versionOfDll > versionMinimum)
+                if (versionOfDll >= versionMinimum)
                 {
                     bValid = true;
                 }

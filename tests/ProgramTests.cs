@@ -73,7 +73,7 @@ public class ProgramTests : IDisposable
 
     private static string SetupFinished(double hoursAgo)
     {
-        return "<FirstRunDate>" + DateTime.Now.AddHours(-hoursAgo).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "</FirstRunDate>";
+        return "<FirstRunDate>" + DateTime.UtcNow.AddHours(-hoursAgo).ToString("yyyy-MM-ddTHH:mm:ss.fff") + "</FirstRunDate>";
     }
 
     private static void PluginDll(string sourcePath)
@@ -178,10 +178,9 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void NewerWindows_ToastOnlyForAPluginAbove_1_1_1_163()
+    public void NewerWindows_ToastOnlyForAPluginOfAtLeast_1_1_1_163()
     {
         MachineInfo(NewOs + SetupFinished(2));
-        PluginDll(typeof(ProgramTests).Assembly.Location);
         ShowInTaskbar(1);
 
         RunProgram();
@@ -196,7 +195,7 @@ public class ProgramTests : IDisposable
             Assert.Equal(0, key.GetValue("ShowInTaskbar"));
         }
 
-        PluginDll(typeof(JsonConvert).Assembly.Location);
+        PluginDll(typeof(ProgramTests).Assembly.Location);
         RunProgram();
         AssertSingleToast("7CC4E9F6-3753-5150-969D-242F57861FE6", ImagePath("NewOsToast.png"));
     }
