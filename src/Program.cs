@@ -263,21 +263,21 @@ namespace PinVantageToolbarToast
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(content);
 
-                    XmlNode node1 = xmlDoc.SelectSingleNode("MachineInformation/EnclosureType");
+                    XmlNode enclosureTypeNode = xmlDoc.SelectSingleNode("MachineInformation/EnclosureType");
 
-                    if (node1 == null)
+                    if (enclosureTypeNode == null)
                     {
-                        XmlNode node2 = xmlDoc.SelectSingleNode("MachineInformation");
-                        if (node2 != null)
+                        XmlNode machineInformationNode = xmlDoc.SelectSingleNode("MachineInformation");
+                        if (machineInformationNode != null)
                         {
                             // A missing attribute throws here, and the catch reports the device as
                             // not AIO/desktop.
-                            enclosureTypeString = node2.Attributes["EnclosureType"].Value;
+                            enclosureTypeString = machineInformationNode.Attributes["EnclosureType"].Value;
                         }
                     }
                     else
                     {
-                        enclosureTypeString = node1.InnerText;
+                        enclosureTypeString = enclosureTypeNode.InnerText;
                     }
                 }
             }
@@ -376,19 +376,19 @@ namespace PinVantageToolbarToast
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(content);
 
-                    XmlNode node1 = xmlDoc.SelectSingleNode("MachineInformation/FirstRunDate");
+                    XmlNode firstRunDateNode = xmlDoc.SelectSingleNode("MachineInformation/FirstRunDate");
 
-                    if (node1 == null)
+                    if (firstRunDateNode == null)
                     {
-                        XmlNode node2 = xmlDoc.SelectSingleNode("MachineInformation");
-                        if (node2 != null)
+                        XmlNode machineInformationNode = xmlDoc.SelectSingleNode("MachineInformation");
+                        if (machineInformationNode != null)
                         {
-                            firstRunDate = node2.Attributes["FirstRunDate"].Value;
+                            firstRunDate = machineInformationNode.Attributes["FirstRunDate"].Value;
                         }
                     }
                     else
                     {
-                        firstRunDate = node1.InnerText;
+                        firstRunDate = firstRunDateNode.InnerText;
                     }
                 }
             }
@@ -555,22 +555,22 @@ namespace PinVantageToolbarToast
 
                 long currentMajorVersionNumber = 0;
                 long currentBuildNumber = 0;
-                Object int1 = currentVersionKey.GetValue("CurrentMajorVersionNumber");
-                if (int1 != null)
+                Object valueMajorVersionNumber = currentVersionKey.GetValue("CurrentMajorVersionNumber");
+                if (valueMajorVersionNumber != null)
                 {
-                    currentMajorVersionNumber = Convert.ToInt64(int1);
+                    currentMajorVersionNumber = Convert.ToInt64(valueMajorVersionNumber);
                 }
-                Object int2 = currentVersionKey.GetValue("CurrentBuildNumber");
-                if (int2 != null)
+                Object valueBuildNumber = currentVersionKey.GetValue("CurrentBuildNumber");
+                if (valueBuildNumber != null)
                 {
-                    currentBuildNumber = Convert.ToInt64(int2);
+                    currentBuildNumber = Convert.ToInt64(valueBuildNumber);
                 }
                 else
                 {
-                    Object str2 = currentVersionKey.GetValue("CurrentBuild");
-                    if (str2 != null)
+                    Object valueBuild = currentVersionKey.GetValue("CurrentBuild");
+                    if (valueBuild != null)
                     {
-                        currentBuildNumber = Convert.ToInt64(str2);
+                        currentBuildNumber = Convert.ToInt64(valueBuild);
                     }
                 }
 
@@ -616,19 +616,19 @@ namespace PinVantageToolbarToast
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(content);
 
-                    XmlNode node1 = xmlDoc.SelectSingleNode("MachineInformation/OSVersionString");
+                    XmlNode osVersionStringNode = xmlDoc.SelectSingleNode("MachineInformation/OSVersionString");
 
-                    if (node1 == null)
+                    if (osVersionStringNode == null)
                     {
-                        XmlNode node2 = xmlDoc.SelectSingleNode("MachineInformation");
-                        if (node2 != null)
+                        XmlNode machineInformationNode = xmlDoc.SelectSingleNode("MachineInformation");
+                        if (machineInformationNode != null)
                         {
-                            osVersionString = node2.Attributes["OSVersionString"].Value;
+                            osVersionString = machineInformationNode.Attributes["OSVersionString"].Value;
                         }
                     }
                     else
                     {
-                        osVersionString = node1.InnerText;
+                        osVersionString = osVersionStringNode.InnerText;
                     }
                 }
             }
@@ -642,15 +642,15 @@ namespace PinVantageToolbarToast
             string[] versionParts = osVersionString.Split(delimiters);
             if (versionParts.Length >= 3)
             {
-                long patchLevel = Convert.ToInt64(versionParts[2]);
+                long buildNumber = Convert.ToInt64(versionParts[2]);
 
                 // Same two-digit reduction as the registry path: "10.0.22621" gives 22621 -> 22,
                 // which passes the >= 21 test.
-                while (patchLevel > 100)
+                while (buildNumber > 100)
                 {
-                    patchLevel = patchLevel / 10;
+                    buildNumber = buildNumber / 10;
                 }
-                return (patchLevel >= 21) ? true : false;
+                return (buildNumber >= 21) ? true : false;
             }
             return false;
         }
@@ -679,16 +679,16 @@ namespace PinVantageToolbarToast
                     return strVersion;
                 }
 
-                FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(dllPath);
-                strVersion = myFileVersionInfo.FileVersion;
+                FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(dllPath);
+                strVersion = fileVersionInfo.FileVersion;
 
                 // expand a two-part version
-                String[] splitstr = strVersion.Split('.');
+                String[] versionParts = strVersion.Split('.');
                 // A two-part version such as "2.5" becomes "2.5.0.0", so the Version parse in
                 // the caller compares it as a four-part version.
-                if (splitstr.Length == 2)
+                if (versionParts.Length == 2)
                 {
-                    strVersion = splitstr[0] + "." + splitstr[1] + ".0.0";
+                    strVersion = versionParts[0] + "." + versionParts[1] + ".0.0";
                 }
             }
             catch (Exception ex)
