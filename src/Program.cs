@@ -145,13 +145,13 @@ namespace PinVantageToolbarToast
                 Object valueDisplayTimes = BatteryGaugeToastKey.GetValue(_DisplayTimes);
                 if (valueDisplayTimes != null)
                 {
-                    intDisplayTimes = Convert.ToInt32(valueDisplayTimes.ToString());
+                    intDisplayTimes = Convert.ToInt32(valueDisplayTimes);
                 }
 
                 Object valueLastDisplayTime = BatteryGaugeToastKey.GetValue(_LastDisplayTime);
                 if (valueLastDisplayTime != null)
                 {
-                    lastDisplayTime = Convert.ToInt64(valueLastDisplayTime.ToString());
+                    lastDisplayTime = Convert.ToInt64(valueLastDisplayTime);
                 }
 
                 Int32 intNewOsDisplayTimes = 0;
@@ -160,7 +160,7 @@ namespace PinVantageToolbarToast
                     Object valueNewOsDisplayTimes = BatteryGaugeToastKey.GetValue(_NewOsDisplayTimes);
                     if (valueNewOsDisplayTimes != null)
                     {
-                        intNewOsDisplayTimes = Convert.ToInt32(valueNewOsDisplayTimes.ToString());
+                        intNewOsDisplayTimes = Convert.ToInt32(valueNewOsDisplayTimes);
                     }
                 }
 
@@ -289,7 +289,7 @@ namespace PinVantageToolbarToast
             string lowerCase = enclosureTypeString.ToLower();
 
             // An empty or unknown enclosure type falls through to notebook.
-            if ((lowerCase.Contains("allinone") || lowerCase.Contains("desktop") || lowerCase.Contains("tower") || lowerCase.Contains("workstation")) == true)
+            if (lowerCase.Contains("allinone") || lowerCase.Contains("desktop") || lowerCase.Contains("tower") || lowerCase.Contains("workstation"))
             {
                 return true;
             }
@@ -584,7 +584,7 @@ namespace PinVantageToolbarToast
                     {
                         currentBuildNumber = currentBuildNumber / 10;
                     }
-                    bNewOs = (currentBuildNumber >= 21) ? true : false;
+                    bNewOs = (currentBuildNumber >= 21);
                 }
 
                 currentVersionKey.Close();
@@ -650,7 +650,7 @@ namespace PinVantageToolbarToast
                 {
                     buildNumber = buildNumber / 10;
                 }
-                return (buildNumber >= 21) ? true : false;
+                return (buildNumber >= 21);
             }
             return false;
         }
@@ -788,7 +788,7 @@ namespace PinVantageToolbarToast
                 Task.Run(async () =>
                 {
                     var brokerAgent = new BrokerRequestAgent();
-                    using (var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(300)))
+                    using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(300)))
                     {
                         var commandData = new MessageQueueRequest
                         {
