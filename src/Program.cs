@@ -281,7 +281,7 @@ namespace PinVantageToolbarToast
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -315,7 +315,7 @@ namespace PinVantageToolbarToast
                 var contractResponse = SerializeUtil.Serialization<QuietPeriodResponse>.FromJson(response.Payload);
                 return contractResponse.IsQuietPeriod;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -331,7 +331,7 @@ namespace PinVantageToolbarToast
             {
                 bIsQuietTime = IsNewWindowsQuietTimeByContract();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -392,7 +392,7 @@ namespace PinVantageToolbarToast
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -465,7 +465,7 @@ namespace PinVantageToolbarToast
                 BatteryGaugeToastKey.Close();
                 CurrentUserKey.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -508,7 +508,7 @@ namespace PinVantageToolbarToast
                 BatteryGaugeToastKey.Close();
                 CurrentUserKey.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -532,7 +532,7 @@ namespace PinVantageToolbarToast
                 BatteryGaugeKey.Close();
                 CurrentUserKey.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -590,7 +590,7 @@ namespace PinVantageToolbarToast
                 currentVersionKey.Close();
                 LocalMachineRegKey.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -632,7 +632,7 @@ namespace PinVantageToolbarToast
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -691,7 +691,7 @@ namespace PinVantageToolbarToast
                     strVersion = versionParts[0] + "." + versionParts[1] + ".0.0";
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
@@ -721,7 +721,7 @@ namespace PinVantageToolbarToast
                     bValid = true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
